@@ -19,6 +19,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using ZalbeTia.Views;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ZalbeTia;
 

@@ -1,0 +1,3 @@
+namespace ZalbeTia.Core;
+
+public sealed class CommandHistory { }

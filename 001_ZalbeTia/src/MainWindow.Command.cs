@@ -1,0 +1,7 @@
+namespace ZalbeTia;
+
+public partial class MainWindow
+{
+    void WireCommand() { }
+    void RunQueued() { }
+}
