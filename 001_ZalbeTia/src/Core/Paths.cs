@@ -72,7 +72,7 @@ public static class Paths
     // released build -- and false when it runs from a checkout. The choice is
     // made once, so a checkout can never write through the install folder.
     public static bool Released { get; } =
-        string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\'),
+        string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\', '/'),
                       Path.Combine(Root, "App"), StringComparison.OrdinalIgnoreCase);
 
     // Where the shell keeps its own state: per-window sessions and the saved
