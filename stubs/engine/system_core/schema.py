@@ -136,7 +136,7 @@ OPERATIONS = [
                    default=256, min=0, max=512, step=32, whole=True, modes=["audio"]),
              field("volume_db", "float", "audio", "Volume, dB", "Громкость, дБ",
                    "Added to the sound's level; 0 leaves it.", "Прибавка к уровню звука; 0 - как есть.",
-                   default=0.0, min=-30, max=30, step=0.5, modes=["audio"]),
+                   default=0, min=-30, max=30, step=0.5, modes=["audio"]),
              field("video_profile", "profile_select", "preset", "Profile", "Профиль", action="profile",
                    default="balanced", modes=["video"], presets=[
                        preset("fast", "Fast", "Быстро", {"video_crf": 26, "video_speed": "veryfast"},
@@ -176,33 +176,34 @@ OPERATIONS = [
          "Оставляет, вырезает или делит куски выбранного файла через ffmpeg.", "encode", [
              field("trim_file_pick", "trim_file_pick", "source", "File", "Файл",
                    "The media files of the source.", "Медиафайлы источника.", default=""),
-             field("trim_player", "player_transport", "source", "Player", "Плеер", default="", options=[
-                 opt("open", "Open in player", "Открыть в плеере", "mpv plays the chosen file.", "mpv играет выбранный файл."),
-                 opt("both", "IN and OUT from A-B", "IN и OUT из A-B", "The player's A-B loop into the last row.",
+             field("player_transport", "player_transport", "source", "Player", "Плеер", default="", options=[
+                 opt("open", "Open", "Открыть", "mpv plays the chosen file.", "mpv играет выбранный файл."),
+                 opt("both", "IN+OUT from A-B", "IN+OUT из A-B", "The player's A-B loop into the last row.",
                      "Петля A-B плеера - в последнюю строку."),
-                 opt("mark_in", "IN here", "IN здесь", "The player's position as IN.", "Позиция плеера - как IN."),
-                 opt("mark_out", "OUT here", "OUT здесь", "The player's position as OUT.", "Позиция плеера - как OUT."),
-                 opt("take_a", "Point from A", "Точка из A", "The loop's A as the next split point.",
+                 opt("mark_in", "IN = position", "IN = позиция", "The player's position as IN.", "Позиция плеера - как IN."),
+                 opt("mark_out", "OUT = position", "OUT = позиция", "The player's position as OUT.", "Позиция плеера - как OUT."),
+                 opt("take_a", "Point = A", "Точка = A", "The loop's A as the next split point.",
                      "A петли - следующая точка деления."),
-                 opt("mark_point", "Point here", "Точка здесь", "The player's position as the next split point.",
+                 opt("mark_point", "Point = position", "Точка = позиция", "The player's position as the next split point.",
                      "Позиция плеера - следующая точка деления."),
-                 opt("close", "Close player", "Закрыть плеер")]),
+                 opt("close", "Close", "Закрыть", "Closes the player.", "Закрывает плеер.")]),
              field("trim_action", "radio", "workflow", "Action", "Действие", default="keep", options=[
                  opt("keep", "Keep pieces", "Оставить куски", "Each IN-OUT piece becomes a file.",
                      "Каждый кусок IN-OUT становится файлом.", "copy"),
                  opt("cut", "Cut out", "Вырезать", "The pieces are cut out, the rest is joined.",
                      "Куски вырезаются, остальное склеивается.", "utility"),
-                 opt("split", "Split", "Разделить", "The file is split at the points.",
+                 opt("split", "Split", "Разрезать", "The file is split at the points.",
                      "Файл делится в точках.", "plain")]),
-             field("trim_start", "timecode", "workflow", "IN", "IN", "Where a piece starts; empty is the start.",
-                   "Где кусок начинается; пусто - с начала.", default="", placeholder="00:00:05,000"),
-             field("trim_end", "timecode", "workflow", "OUT", "OUT", "Where a piece ends; empty is the end.",
-                   "Где кусок кончается; пусто - до конца.", default="", placeholder="00:01:30,000"),
+             field("trim_start", "text", "workflow", "IN", "IN", "Where a piece starts; empty is the start.",
+                   "Где кусок начинается; пусто - с начала.", default="", placeholder="00:00:05,000", drawn_by="trim_rows"),
+             field("trim_end", "text", "workflow", "OUT", "OUT", "Where a piece ends; empty is the end.",
+                   "Где кусок кончается; пусто - до конца.", default="", placeholder="00:01:30,000", drawn_by="trim_rows"),
              field("trim_rows", "trim_rows", "workflow", "Pieces", "Куски", default=[],
                    add_tooltip="Another IN-OUT row", add_tooltip_ru="Ещё одна строка IN-OUT",
                    point_tooltip="A split point, hh:mm:ss,mmm", point_tooltip_ru="Точка деления, чч:мм:сс,ммм",
                    add_point_tooltip="Another split point", add_point_tooltip_ru="Ещё одна точка деления"),
-             field("trim_points", "timecodes", "workflow", "Split points", "Точки деления", default=[]),
+             field("trim_points", "timecodes", "workflow", "Split points", "Точки деления", default=[],
+                   drawn_by="trim_rows"),
              field("trim_exact", "checkbox", "options", "Exact to the frame", "Точно по кадру",
                    "Re-encodes the pieces; without it the cut falls on the nearest key frame and nothing is re-encoded.",
                    "Перекодирует куски; без этого рез ложится на ближайший ключевой кадр, и ничего не перекодируется.",
@@ -299,14 +300,19 @@ def typed(item, text):
     """A field's answer from its text, in the field's own type; bad text raises ValueError."""
     kind = item.get("kind", "")
     if kind in NUMBER_KINDS:
-        number = float(str(text).strip().replace(",", "."))
+        try:
+            number = float(str(text).strip().replace(",", "."))
+        except ValueError:
+            raise ValueError(f"{item['id']}: not a number: {text}") from None
         if number != number or number in (float("inf"), float("-inf")):
             raise ValueError("not a number: " + str(text))
         if "min" in item:
             number = max(number, item["min"])
         if "max" in item:
             number = min(number, item["max"])
-        return int(round(number)) if kind in ("int", "integer") or item.get("whole") else number
+        # A whole number is written without a fraction, as the window's number box writes it.
+        whole = kind in ("int", "integer") or item.get("whole") or number.is_integer()
+        return int(round(number)) if whole else number
     if kind == "checkbox":
         if text in ("true", "false"):
             return text == "true"
@@ -314,10 +320,12 @@ def typed(item, text):
     if kind in ("checkboxes", "timecodes"):
         return [part for part in str(text).split("\n") if part]
     if kind == "trim_rows":
-        rows = json.loads(text) if str(text).strip() else []
-        if not isinstance(rows, list):
-            raise ValueError("trim rows are a list")
-        return [{"start": str(row.get("start", "")), "end": str(row.get("end", ""))} for row in rows if isinstance(row, dict)]
+        # The rows as the window sends them: one JSON object a line (or one JSON list).
+        text = str(text).strip()
+        rows = json.loads(text) if text.startswith("[") else [json.loads(line) for line in text.splitlines() if line.strip()]
+        if not all(isinstance(row, dict) for row in rows):
+            raise ValueError("a trim row is an object {start, end}")
+        return [{"start": str(row.get("start", "")), "end": str(row.get("end", ""))} for row in rows]
     return str(text)
 
 
