@@ -210,3 +210,102 @@ def storage_list(journal, a, source, target):
     else:
         journal.warn("no media files in the source")
     return journal.done(f"{len(files)} files, {size_text(total)}")
+
+
+# ---- SERVICE, СВЕДЕНИЯ and own operations ------------------------------------------------------
+
+def components_check(journal, a, source, target):
+    import machine
+    journal.live("Components: reading this machine", quiet=True, force=True)
+    found = machine.components(fresh=True)["components"]
+    for item in found:
+        text = f"{item['name']} {item['version']}".strip() + (f" · {item['detail']}" if item["detail"] else "")
+        if item["state"] == "missing":
+            journal.warn(f"{item['name']}: not installed · {item['detail']}")
+        else:
+            journal.ok(text)
+    journal.colour("90", "no network here: newer releases are not looked up")
+    missing = sum(1 for item in found if item["state"] == "missing")
+    return journal.done(f"{len(found)} components" + (f", {missing} missing" if missing else ""))
+
+
+def hardware_check(journal, a, source, target):
+    import machine
+    ffmpeg = base.tool("ffmpeg")
+    if not ffmpeg:
+        return journal.failed("ffmpeg is not installed (Debian: apt-get install ffmpeg)")
+    statuses = []
+    for at, (encoder, label, video) in enumerate(machine.ENCODERS):
+        journal.check()
+        journal.live(f"Check: {label} · {at + 1}/{len(machine.ENCODERS)}", force=True)
+        works, word = machine.try_encoder(ffmpeg, encoder, video)
+        statuses.append({"status": "OK" if works else "FAIL", "label": label, "encoder": encoder, "detail": word})
+        if works:
+            journal.ok(f"{label}: encodes")
+        else:
+            journal.colour("90", f"{label}: no · {word}")
+        journal.progress((at + 1) * 100 / len(machine.ENCODERS))
+    base.write_json(machine.HARDWARE, {"checked": time.strftime("%Y-%m-%dT%H:%M:%S"), "statuses": statuses})
+    good = sum(1 for status in statuses if status["status"] == "OK")
+    journal.colour("90", "written: " + machine.HARDWARE)
+    return journal.done(f"{good} of {len(statuses)} encoders work")
+
+
+def details_probe(journal, a, source, target):
+    if os.path.isfile(source):
+        source, files = os.path.dirname(source), [os.path.basename(source)]
+    elif os.path.isdir(source):
+        files = media_files(journal, source, "\0", {"video", "audio", "image"})
+    else:
+        return journal.failed("the source does not exist: " + source)
+    journal.colour("36", "ffprobe facts of " + source)
+    if not files:
+        journal.warn("no media files in the source")
+        return journal.done("0 files")
+    failed = 0
+    for at, rel in enumerate(files):
+        journal.check()
+        journal.live(f"Probe: {os.path.basename(rel)} · {at + 1}/{len(files)}")
+        journal.colour("96", rel)
+        try:
+            rows = base.facts(base.probe(os.path.join(source, rel)), rel)[1:]
+        except Exception as failure:
+            journal.error(f"{rel}: {failure}")
+            failed += 1
+            continue
+        width = max(len(row["field"]) for row in rows) + 2 if rows else 0
+        for row in rows:
+            journal.say(f"  \033[90m{row['field'].ljust(width)}\033[0m{row['value']}")
+        journal.progress((at + 1) * 100 / len(files))
+    if failed == len(files):
+        return journal.failed(f"ffprobe read none of {len(files)} files")
+    return journal.done(f"{len(files) - failed} files" + (f", {failed} unreadable" if failed else ""))
+
+
+def report_write(journal, a, source, target):
+    folder = base.ensure(os.path.join(base.ROOT, "report"))
+    path = os.path.join(folder, time.strftime("report-%Y%m%d-%H%M%S.txt"))
+    lines = [f"Folders report · {time.strftime('%Y-%m-%d %H:%M:%S')}", ""]
+    for title, where in (("Source", source), ("Target", target)):
+        lines.append(f"{title}: {where}")
+        if not os.path.isdir(where):
+            lines.append("  (no such folder)")
+            journal.warn(f"{title.lower()}: no such folder: {where}")
+            lines.append("")
+            continue
+        files = media_files(journal, where, "\0", set(schema.KINDS))
+        kinds = {}
+        for rel in files:
+            size = os.path.getsize(os.path.join(where, rel))
+            kind = schema.kind_of(rel)
+            count, total = kinds.get(kind, (0, 0))
+            kinds[kind] = (count + 1, total + size)
+            lines.append(f"  {rel}  {kind}  {size_text(size)}")
+        summary = ", ".join(f"{kind} {count} ({size_text(total)})" for kind, (count, total) in sorted(kinds.items()))
+        lines.append("  = " + (summary or "no media"))
+        lines.append("")
+        journal.ok(f"{title.lower()}: {len(files)} media files" + (f" · {summary}" if summary else ""))
+    with open(path, "w", encoding="utf-8") as file:
+        file.write("\n".join(lines))
+    journal.colour("90", "written: " + path)
+    return journal.done("report written: " + os.path.basename(path))
