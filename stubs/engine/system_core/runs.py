@@ -7,6 +7,7 @@ field) works on the route the window last told the form server.
 """
 import fnmatch
 import os
+import shutil
 import time
 
 import base
@@ -309,3 +310,319 @@ def report_write(journal, a, source, target):
         file.write("\n".join(lines))
     journal.colour("90", "written: " + path)
     return journal.done("report written: " + os.path.basename(path))
+
+
+# ---- ffmpeg work: convert, trim, colour ------------------------------------------------------------
+
+def ffmpeg_or_fail(journal):
+    ffmpeg = base.tool("ffmpeg")
+    if not ffmpeg:
+        journal.failed("ffmpeg is not installed (Debian: apt-get install ffmpeg)")
+    return ffmpeg
+
+
+def encode(journal, command, out, length, word, name, share=(0.0, 100.0)):
+    """Runs one ffmpeg command writing `out`, painting the live line from its -progress answers
+    and hearing the stop between them; `share` is this job's slice of the whole bar. Returns
+    ffmpeg's last words when it failed, "" when it worked."""
+    import subprocess
+    import tempfile
+    full = [command[0], "-hide_banner", "-nostdin", "-y", "-v", "error", "-progress", "pipe:1", "-nostats"] + command[1:]
+    with tempfile.TemporaryFile(mode="w+", encoding="utf-8", errors="replace") as errors:
+        process = subprocess.Popen(full, stdout=subprocess.PIPE, stderr=errors, text=True, encoding="utf-8",
+                                   errors="replace")
+        started, at, size, speed = time.time(), 0.0, 0, ""
+        try:
+            for line in process.stdout:
+                key, _, value = line.strip().partition("=")
+                if key == "out_time_us" and value.isdigit():
+                    at = int(value) / 1e6
+                elif key == "total_size" and value.isdigit():
+                    size = int(value)
+                elif key == "speed":
+                    speed = value.strip()
+                elif key == "progress":
+                    journal.check()
+                    part = min(1.0, at / length) if length else 0.0
+                    left = (time.time() - started) * (1 - part) / part if part > 0 else 0
+                    journal.live(f"{word}: {name} · {int(part * 100)}% · {size_text(size)} · {speed or '-'} · ETA {base.clock(left)}",
+                                 force=value == "end")
+                    journal.progress(share[0] + (share[1] - share[0]) * part)
+        except Stopped:
+            process.terminate()
+            process.wait()
+            if os.path.exists(out):
+                os.remove(out)
+            raise
+        process.wait()
+        if process.returncode == 0:
+            return ""
+        errors.seek(0)
+        words = [line.strip() for line in errors.read().splitlines() if line.strip()]
+        if os.path.exists(out):
+            os.remove(out)
+        return " · ".join(words[-2:]) if words else f"ffmpeg ended with {process.returncode}"
+
+
+def length_of(path):
+    try:
+        return base.take_facts(base.probe(path))[1]
+    except Exception:
+        return 0.0
+
+
+def has_audio(path):
+    try:
+        return any(stream.get("codec_type") == "audio" for stream in base.probe(path).get("streams", []))
+    except Exception:
+        return False
+
+
+AUDIO_OUT = {"aac": ("aac", ".m4a"), "mp3": ("libmp3lame", ".mp3"), "opus": ("libopus", ".opus"),
+             "flac": ("flac", ".flac"), "pcm": ("pcm_s16le", ".wav")}
+
+
+def convert_run(journal, a, source, target):
+    ffmpeg = ffmpeg_or_fail(journal)
+    if not ffmpeg:
+        return 1
+    mode = a["convert_mode"]
+    if not os.path.isdir(source):
+        return journal.failed("the source folder does not exist: " + source)
+    files = media_files(journal, source, target, {"video"} if mode == "video" else {"video", "audio"})
+    journal.colour("36", f"{mode}: {source} → {target}")
+    if not files:
+        journal.warn("no media files for this mode in the source")
+        return journal.done("0 files")
+    base.ensure(target)
+    made, skipped, failed = 0, 0, 0
+    for at, rel in enumerate(files):
+        journal.check()
+        path = os.path.join(source, rel)
+        stem = os.path.splitext(rel)[0] + a["name_suffix"]
+        threads = ["-threads", str(a["threads"])] if a["threads"] else []
+        if mode == "remux":
+            ext = "." + a["remux_format"]
+            args = ["-i", path, "-map", "0:v?", "-map", "0:a?", "-c", "copy"] + threads
+            if a["faststart"] and ext in (".mp4", ".mov"):
+                args += ["-movflags", "+faststart"]
+        elif mode == "audio":
+            if not has_audio(path):
+                journal.warn(f"{rel}: no sound in it; skipped")
+                skipped += 1
+                continue
+            encoder, ext = AUDIO_OUT[a["audio_codec"]]
+            args = ["-i", path, "-vn", "-map", "0:a:0", "-c:a", encoder] + threads
+            if a["audio_codec"] in ("aac", "mp3", "opus") and a["audio_bitrate"]:
+                args += ["-b:a", f"{a['audio_bitrate']}k"]
+            if a["volume_db"]:
+                args += ["-af", f"volume={a['volume_db']}dB"]
+        else:
+            ext = ".mkv"
+            encoder = a["video_encoder"]
+            args = ["-i", path, "-map", "0:v:0", "-map", "0:a?", "-c:v", encoder]
+            if encoder in ("libx264", "libx265"):
+                args += ["-crf", str(a["video_crf"]), "-preset", a["video_speed"]]
+            elif encoder == "libvpx-vp9":
+                args += ["-crf", str(a["video_crf"]), "-b:v", "0"]
+            elif encoder == "libsvtav1":
+                args += ["-crf", str(a["video_crf"]), "-preset", {"veryfast": "10", "medium": "7", "slow": "4"}[a["video_speed"]]]
+            else:
+                args += ["-q:v", str(max(2, min(31, round(a["video_crf"] * 31 / 51))))]
+            if a["video_height"] != "keep":
+                args += ["-vf", f"scale=-2:{a['video_height']}"]
+            args += {"copy": ["-c:a", "copy"], "aac": ["-c:a", "aac"], "none": ["-an"]}[a["video_audio"]] + threads
+        out = os.path.join(target, stem + ext)
+        if os.path.exists(out):
+            journal.warn(f"{os.path.relpath(out, target)}: already in the target; skipped")
+            skipped += 1
+            continue
+        base.ensure(os.path.dirname(out))
+        word = {"remux": "Remux", "audio": "Sound", "video": "Encode"}[mode]
+        share = (at * 100 / len(files), (at + 1) * 100 / len(files))
+        failure = encode(journal, [ffmpeg] + args + [out], out, length_of(path), word, os.path.basename(rel), share)
+        if failure:
+            journal.error(f"{rel}: {failure}")
+            failed += 1
+            continue
+        made += 1
+        journal.ok(f"{rel} → {os.path.relpath(out, target)} ({size_text(os.path.getsize(out))})")
+    text = f"{made} files made" + (f", {skipped} skipped" if skipped else "") + (f", {failed} failed" if failed else "")
+    if failed and not made:
+        return journal.failed(text)
+    return journal.done(text)
+
+
+def piece(journal, ffmpeg, path, start, end, out, exact, word, share):
+    """One piece of a file from start to end (seconds), copied or re-encoded."""
+    args = [ffmpeg, "-ss", f"{start:.3f}", "-i", path, "-t", f"{end - start:.3f}", "-map", "0:v?", "-map", "0:a?"]
+    args += [] if exact else ["-c", "copy", "-avoid_negative_ts", "make_zero"]
+    return encode(journal, args + [out], out, end - start, word, os.path.basename(out), share)
+
+
+def trim_run(journal, a, source, target):
+    ffmpeg = ffmpeg_or_fail(journal)
+    if not ffmpeg:
+        return 1
+    if os.path.isfile(source):
+        path = source
+    else:
+        if not a["trim_file_pick"]:
+            return journal.failed("no file chosen: the trim page's file is empty")
+        path = os.path.join(source, a["trim_file_pick"])
+    if not os.path.isfile(path):
+        return journal.failed("the file does not exist: " + path)
+    length = length_of(path)
+    if not length:
+        return journal.failed("ffprobe finds no duration in " + path)
+    stem, ext = os.path.splitext(os.path.basename(path))
+    action = a["trim_action"]
+
+    def at(text, what):
+        try:
+            return base.seconds_of(text)
+        except ValueError:
+            raise ValueError(f"{what}: not a timecode: {text}") from None
+
+    try:
+        if action == "split":
+            points = sorted({at(p, "split point") for p in a["trim_points"] if p.strip()})
+            points = [p for p in points if 0 < p < length]
+            if not points:
+                return journal.failed("no split point inside the file (0 - " + base.timecode(length) + ")")
+            bounds = [0.0] + points + [length]
+            pieces = [(bounds[i], bounds[i + 1], f"{stem}_part{i + 1:02}{ext}") for i in range(len(bounds) - 1)]
+        else:
+            rows = [(a["trim_start"], a["trim_end"])] + [(row["start"], row["end"]) for row in a["trim_rows"]]
+            spans = []
+            for number, (start, end) in enumerate(rows, 1):
+                if not start.strip() and not end.strip():
+                    continue
+                if action == "cut" and not (start.strip() and end.strip()):
+                    return journal.failed(f"row {number}: cutting out needs both IN and OUT")
+                begin, finish = at(start, f"row {number} IN") or 0.0, at(end, f"row {number} OUT")
+                finish = length if finish is None else min(finish, length)
+                if finish <= begin:
+                    return journal.failed(f"row {number}: OUT {base.timecode(finish)} is not after IN {base.timecode(begin)}")
+                spans.append((begin, finish))
+            if not spans:
+                return journal.failed("no piece: give IN or OUT in a row")
+            if action == "keep":
+                pieces = [(s, e, f"{stem}_piece{i + 1:02}{ext}") for i, (s, e) in enumerate(spans)]
+            else:
+                kept, cursor = [], 0.0
+                for s, e in sorted(spans):
+                    if s > cursor:
+                        kept.append((cursor, s))
+                    cursor = max(cursor, e)
+                if cursor < length:
+                    kept.append((cursor, length))
+                if not kept:
+                    return journal.failed("the cuts take the whole file")
+                pieces = [(s, e, f"{stem}_keep{i + 1:02}{ext}") for i, (s, e) in enumerate(kept)]
+    except ValueError as bad:
+        return journal.failed(str(bad))
+    base.ensure(target)
+    journal.colour("36", f"{action}: {os.path.basename(path)} ({base.timecode(length)}) → {target}")
+    total = sum(e - s for s, e, _ in pieces)
+    done, outs = 0.0, []
+    for s, e, name in pieces:
+        out = os.path.join(target, name)
+        share = (done * 100 / total, (done + e - s) * 100 / total)
+        failure = piece(journal, ffmpeg, path, s, e, out, a["trim_exact"], "Trim", share)
+        if failure:
+            for made in outs:
+                if action == "cut" and os.path.exists(made):
+                    os.remove(made)
+            return journal.failed(f"{name}: {failure}")
+        done += e - s
+        outs.append(out)
+        if action == "cut":
+            journal.colour("90", f"kept {base.timecode(s)} - {base.timecode(e)}")
+        else:
+            journal.ok(f"{name}: {base.timecode(s)} - {base.timecode(e)}")
+    if action == "cut":
+        joined = os.path.join(target, f"{stem}_cut{ext}")
+        listing = os.path.join(target, f".{stem}_cut.txt")
+        with open(listing, "w", encoding="utf-8") as file:
+            for out in outs:
+                file.write("file '" + out.replace("'", "'\\''") + "'\n")
+        failure = encode(journal, [ffmpeg, "-f", "concat", "-safe", "0", "-i", listing, "-c", "copy", joined],
+                         joined, total, "Join", os.path.basename(joined), (99.0, 100.0))
+        os.remove(listing)
+        for out in outs:
+            os.remove(out)
+        if failure:
+            return journal.failed(f"joining: {failure}")
+        journal.ok(f"{os.path.basename(joined)}: {base.timecode(total)} left")
+        return journal.done(f"{len(spans)} pieces cut out, {base.timecode(total)} left")
+    return journal.done(f"{len(pieces)} pieces, {base.timecode(total)}")
+
+
+def color_run(journal, a, source, target):
+    ffmpeg = ffmpeg_or_fail(journal)
+    if not ffmpeg:
+        return 1
+    lut, gamma = a["lut"], a["pre_gamma"]
+    if lut and not os.path.isfile(lut):
+        return journal.failed("the LUT does not exist: " + lut)
+    if lut and not lut.lower().endswith((".cube", ".3dl")):
+        return journal.failed("ffmpeg's lut3d reads .cube and .3dl, not " + os.path.splitext(lut)[1])
+    if not lut and gamma == "none":
+        return journal.failed("nothing to do: choose a LUT or a gamma")
+    chain = []
+    if gamma == "hdr":
+        # The source is taken as PQ in BT.2020, the way HDR footage comes.
+        chain.append("setparams=color_primaries=bt2020:color_trc=smpte2084:colorspace=bt2020nc:range=tv,"
+                     "zscale=t=linear:npl=100,format=gbrpf32le,"
+                     "zscale=p=bt709,tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv")
+    elif gamma != "none":
+        import forms
+        made, read = forms.GAMMAS[gamma]
+        chain.append("lutrgb=" + ":".join(f"{c}=gammaval({made / read:.6f})" for c in "rgb"))
+    if lut:
+        # A copy under a plain name: a path's quotes, colons and backslashes would need the
+        # filter graph's two levels of escaping.
+        import tempfile
+        plain = os.path.join(tempfile.mkdtemp(prefix="lut-"), "lut" + os.path.splitext(lut)[1].lower())
+        shutil.copyfile(lut, plain)
+        chain.append(f"lut3d=file={plain}")
+    chain.append("format=yuv420p")
+    if os.path.isfile(source):
+        source, files = os.path.dirname(source), [os.path.basename(source)]
+    elif os.path.isdir(source):
+        files = media_files(journal, source, target, {"video"})
+    else:
+        return journal.failed("the source does not exist: " + source)
+    journal.colour("36", f"LUT {os.path.basename(lut) or '-'} · gamma {gamma}: {source} → {target}")
+    if not files:
+        journal.warn("no video in the source")
+        return journal.done("0 files")
+    base.ensure(target)
+    try:
+        return colour_files(journal, a, ffmpeg, chain, source, target, files)
+    finally:
+        if lut:
+            shutil.rmtree(os.path.dirname(plain), ignore_errors=True)
+
+
+def colour_files(journal, a, ffmpeg, chain, source, target, files):
+    made, failed = 0, 0
+    for at, rel in enumerate(files):
+        journal.check()
+        path = os.path.join(source, rel)
+        stem, ext = os.path.splitext(rel)
+        out = os.path.join(target, stem + "_lut" + (ext if ext.lower() in (".mp4", ".mkv", ".mov") else ".mkv"))
+        base.ensure(os.path.dirname(out))
+        args = [ffmpeg, "-i", path, "-map", "0:v:0", "-map", "0:a?", "-vf", ",".join(chain), "-c:v", "libx264",
+                "-crf", str(a["lut_crf"]), "-c:a", "copy", out]
+        share = (at * 100 / len(files), (at + 1) * 100 / len(files))
+        failure = encode(journal, args, out, length_of(path), "Colour", os.path.basename(rel), share)
+        if failure:
+            journal.error(f"{rel}: {failure}")
+            failed += 1
+            continue
+        made += 1
+        journal.ok(f"{rel} → {os.path.relpath(out, target)}")
+    text = f"{made} files" + (f", {failed} failed" if failed else "")
+    return journal.failed(text) if failed and not made else journal.done(text)
