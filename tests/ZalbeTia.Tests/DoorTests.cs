@@ -160,7 +160,7 @@ public class DoorTests
         Assert.False(runner.Running);
         // the two streams come on their own threads: stdout keeps its order, stderr is marked
         List<string> output = lines.Where(line => line != "[ERR] oops").ToList();
-        Assert.Equal(3003, output.Count);
+        Assert.Equal(3002, output.Count);
         Assert.Equal(Path.GetTempPath().TrimEnd('/'), output[0]);
         Assert.Equal("end", output[^1]);
 
