@@ -58,7 +58,7 @@ public partial class MainWindow
                 SheetRow("Шрифт окна", FontBox(_settings.UiFont, font => _settings.UiFont = font)),
                 SheetRow("Шрифт журнала", FontBox(_settings.LogFont, font => _settings.LogFont = font))));
             SheetBody.Children.Add(SheetCard("РАЗМЕРЫ",
-                SheetRow("Размер окна", Switches(Enumerable.Range(-2, 7).Select(step => step / 2.0)
+                SheetRow("Размер интерфейса", Switches(Enumerable.Range(-2, 7).Select(step => step / 2.0)
                     .Select(shift => (shift.ToString("+0.#;-0.#;0", CultureInfo.InvariantCulture), shift)), _settings.UiShift,
                     shift => { _settings.UiShift = shift; ApplyLook(); })),
                 SheetRow("Шрифт журнала, пт", Switches(Enumerable.Range(18, 11).Select(half => half / 2.0)
