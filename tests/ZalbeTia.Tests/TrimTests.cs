@@ -1,10 +1,17 @@
 /*
- * The trim page's own rules and its player: the timecode rules of Views/Form.cs (Seconds, Timecode)
- * and Core/Player.cs driving the real mpv through the mpv.exe stand-in (stubs/engine/Tools/mpv) on
+ * The trim page's own rules and its player: the timecode rules of Views/Form.cs (Seconds, Timecode),
+ * the IN/OUT boxes' mask and rows through Values on the stand-in's form server, and Core/Player.cs driving the real mpv through the mpv.exe stand-in (stubs/engine/Tools/mpv) on
  * clips made with ffmpeg, headless when there is no display.
  */
 using System.Diagnostics;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Xunit;
 using ZalbeTia.Core;
 using ZalbeTia.Views;
@@ -35,6 +42,57 @@ public class TrimTests
         Assert.Equal("00:01:00,000", Form.Timecode(59.9996));
         Assert.Equal("00:00:00,000", Form.Timecode(-3));
         Assert.Equal(3723.25, Form.Seconds(Form.Timecode(3723.25)));
+    }
+
+    /// Bare digits typed into IN are masked into hh:mm:ss,mmm, Enter sends them through Values to the
+    /// form server as the first row, a spin steps the seconds, the plus opens a second row, and in
+    /// split mode the boxes hold split points instead.
+    [AvaloniaFact]
+    public async Task TrimRowsAreTypedMaskedSpunAndAdded()
+    {
+        var (told, trouble) = await Door.Describe();
+        Assert.True(told is not null, trouble);
+        var page = told.Layout.Sections.SelectMany(section => section.Pages).First(page => page.Node.Field("trim_rows") is not null);
+        using FormServer server = new();
+        PageView view = null!;
+        view = new(server, page, () => view.Rebuild());
+        Assert.True(view.Open(null), server.Trouble);
+        Window window = new() { Content = view.Control };
+        window.Show();
+        // The spin buttons sit in the box's template, so the visual tree is searched too.
+        T Find<T>(string id) where T : Control => window.GetLogicalDescendants().Concat(window.GetVisualDescendants()).OfType<T>()
+            .First(control => AutomationProperties.GetAutomationId(control) == id);
+        void Enter() => window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        // One key at a time, as a keyboard types.
+        void Type(string text) { foreach (var key in text) window.KeyTextInput(key.ToString()); }
+        void Press(string id) => Find<Button>(id).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var start = Find<TextBox>("trim_start_0");
+        start.Focus();
+        Type("0001234");
+        Assert.Equal("00:01:23,4", start.Text);
+        Enter();
+        Assert.Equal("00:01:23,400", view.Values.Get("trim_start"));
+        Press("trim_start_0_up");
+        Enter();
+        Assert.Equal("00:01:24,400", view.Values.Get("trim_start"));
+
+        Press("trim_add");
+        var end = Find<TextBox>("trim_end_1");
+        end.Focus();
+        Type("0005");
+        Assert.Equal("00:05:", end.Text);
+        Enter();
+        Assert.Equal("""[{"start":"","end":"00:05:00,000"}]""", view.Values.Raw("trim_rows")!.Value.GetRawText().Replace(" ", ""));
+
+        view.Values.Set(page.Node.Field("trim_action")!, "split");
+        var point = Find<TextBox>("trim_point_0");
+        point.Focus();
+        point.Text = "1,5";
+        Enter();
+        Press("trim_add");
+        Assert.Equal("00:00:01,500\n", view.Values.Get("trim_points"));
+        window.Close();
     }
 
     /// mpv opens the clip, answers for the file it shows, keeps an A-B loop, replaces the file in
