@@ -1,11 +1,14 @@
 /*
  * The trim page's own rules and its player: the timecode rules of Views/Form.cs (Seconds, Timecode),
- * the IN/OUT boxes' mask and rows through Values on the stand-in's form server, and Core/Player.cs driving the real mpv through the mpv.exe stand-in (stubs/engine/Tools/mpv) on
+ * the IN/OUT boxes' mask and rows through Values on the stand-in's form server, the LUT list and
+ * its gamma preview, and Core/Player.cs driving the real mpv through the mpv.exe stand-in (stubs/engine/Tools/mpv) on
  * clips made with ffmpeg, headless when there is no display.
  */
 using System.Diagnostics;
+using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -93,6 +96,56 @@ public class TrimTests
         Press("trim_add");
         Assert.Equal("00:00:01,500\n", view.Values.Get("trim_points"));
         window.Close();
+    }
+
+    /// Two LUTs added through the form server: picking one unticks the other, a pin puts a LUT first,
+    /// and the gamma preview follows pre_gamma.
+    [AvaloniaFact]
+    public async Task TheLutListPicksAndPinsAndThePreviewFollowsTheGamma()
+    {
+        var (told, _) = await Door.Describe();
+        var page = told!.Layout.Sections.SelectMany(section => section.Pages).First(page => page.Node.Fields.Any(field => field.Kind == "lut_select"));
+        var lut = page.Node.Fields.First(field => field.Kind == "lut_select");
+        using FormServer server = new();
+        PageView view = null!;
+        view = new(server, page, () => view.Rebuild());
+        Assert.True(view.Open(null), server.Trouble);
+        Window window = new() { Content = view.Control };
+        window.Show();
+        T Find<T>(string id) where T : Control => window.GetLogicalDescendants().OfType<T>()
+            .First(control => AutomationProperties.GetAutomationId(control) == id);
+        void Press(string id) => Find<Button>(id).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var folder = Directory.CreateTempSubdirectory("zalbetia-luts-").FullName;
+        string[] names = ["zz-trim-a.cube", "zz-trim-b.cube"];
+        foreach (var name in names)
+            File.WriteAllText(Path.Combine(folder, name), "LUT_3D_SIZE 2\n" + string.Concat(Enumerable.Repeat("0 0 0\n", 8)));
+        var added = view.Values.Request("lut_add", new JsonObject { ["field"] = lut.Id,
+            ["files"] = new JsonArray(names.Select(name => (JsonNode)Path.Combine(folder, name)).ToArray()) });
+        try
+        {
+            Assert.Equal(2, added!.Value.GetProperty("added").GetInt32());
+            foreach (var name in names)
+                Find<ToggleButton>("lut_" + name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal((false, true), (Find<ToggleButton>("lut_" + names[0]).IsChecked, Find<ToggleButton>("lut_" + names[1]).IsChecked));
+            Press("lut_pin_" + names[1]);
+            Assert.EndsWith(names[1], view.Values.ChoicesOf(lut)[0].Key);
+
+            string Preview() => string.Join(" ", Find<StackPanel>("gamma_preview").GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text));
+            var before = Preview();
+            var other = page.Node.Field("pre_gamma")!.Options.First(option => option.Key != view.Values.Get("pre_gamma"));
+            Find<ToggleButton>($"field_pre_gamma_{other.Key}").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.NotEqual(before, Preview());
+        }
+        finally
+        {
+            foreach (var choice in view.Values.ChoicesOf(lut).Where(choice => names.Any(choice.Key.EndsWith)))
+            {
+                view.Values.Request("lut_pin", new JsonObject { ["value"] = choice.Key, ["pinned"] = false });
+                File.Delete(choice.Key);
+            }
+            Directory.Delete(folder, true);
+            window.Close();
+        }
     }
 
     /// mpv opens the clip, answers for the file it shows, keeps an A-B loop, replaces the file in

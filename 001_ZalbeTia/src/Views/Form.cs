@@ -1592,6 +1592,8 @@ public sealed class Form
                 _values.Set(field, path);
                 toggle.IsChecked = string.Equals(_values.Get(field), path, StringComparison.OrdinalIgnoreCase);
             };
+            // A pick of another LUT unticks this one.
+            Watch(field, () => toggle.IsChecked = string.Equals(_values.Get(field), path, StringComparison.OrdinalIgnoreCase));
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
             row.Children.Add(pin);
             row.Children.Add(toggle);
