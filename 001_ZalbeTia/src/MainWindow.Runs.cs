@@ -295,7 +295,8 @@ public partial class MainWindow
             _logShown++;
         }
         // Whole pages leave the screen from the top while the pages after them still hold
-        // LogLimit characters; the whole text stays in _logAll, cut at a line when too long.
+        // LogLimit characters. The whole text stays in _logAll; past LogAllLimit its oldest tenth
+        // goes at once, cut at a line's end, so the cut is not paid again for every new line.
         while (_pageLines.Count > 1 && _logShown - PageSize(0) >= LogLimit)
         {
             _logShown -= PageSize(0);
@@ -306,7 +307,7 @@ public partial class MainWindow
         }
         if (_logAll.Length > LogAllLimit)
         {
-            var cut = _logAll.Length - LogAllLimit;
+            var cut = _logAll.Length - LogAllLimit / 10 * 9;
             while (cut < _logAll.Length && _logAll[cut - 1] != '\n') cut++;
             _logAll.Remove(0, cut);
         }
