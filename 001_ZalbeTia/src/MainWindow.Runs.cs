@@ -152,13 +152,16 @@ public partial class MainWindow
         var (word, key) = ok ? (Lang.T("готово"), "LogGood")
             : _stopAsked ? (Lang.T(_finish is null ? "прервано" : "остановлено"), "LogWarn")
             : (Lang.F("ошибка, код {0}", code), "LogBad");
-        var said = _finish?.Text is { Length: > 0 } text ? word + " · " + text : word;
-        OutcomeText.Text = said;
+        // The fact stays one word, so the run's name keeps its room; the finish text goes to the
+        // fact's tip and the status line.
+        var text = _finish?.Text ?? "";
+        OutcomeText.Text = word;
+        ToolTip.SetTip(OutcomeText, text.Length > 0 ? text : null);
         OutcomeText.Tag = key;
         OutcomeText.Foreground = App.Ink(key);
         OutcomeText.Classes.Set("idle", false);
         ClockText.Classes.Set("idle", true);
-        SetStatus(Lang.F("{0}: {1}", _runName, said));
+        SetStatus(Lang.F("{0}: {1}", _runName, text.Length > 0 ? word + " · " + text : word));
         _ansi.Reset();
         _stopAsked = _stopAgain = false;
         if (_closeAfterRun)
@@ -265,7 +268,9 @@ public partial class MainWindow
     /// </summary>
     internal void AppendLines(IEnumerable<string> lines, bool run)
     {
-        foreach (var line in lines)
+        // A line that carries line ends (an answer of several lines in a command line, an
+        // error's message) is shown and counted as the lines it holds.
+        foreach (var line in lines.SelectMany(line => line.Split('\n')))
         {
             var pieces = (run ? _ansi : new Core.Ansi()).Read(line, out var text);
             _logAll.Append(text).Append('\n');

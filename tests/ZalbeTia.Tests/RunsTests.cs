@@ -63,7 +63,7 @@ public class RunsTests
         Assert.StartsWith(Door.Run("storage_run", source, target, false).Line + "\n", journal);
         Assert.Contains("===== OK:", journal);
         Assert.DoesNotContain("@@", journal);
-        Assert.StartsWith(Lang.T("готово"), Outcome(window));
+        Assert.Equal(Lang.T("готово"), Outcome(window));
         Assert.True(File.Exists(Path.Combine(target, "clip.mp4")));
 
         // A missing source ends FAILED, the outcome naming the exit code.
@@ -71,7 +71,7 @@ public class RunsTests
         window.RunNode(told.Find("storage_run")!, false);
         UntilEnd(window);
         Assert.Contains("===== FAILED:", Journal(window));
-        Assert.StartsWith(Lang.F("ошибка, код {0}", 1), Outcome(window));
+        Assert.Equal(Lang.F("ошибка, код {0}", 1), Outcome(window));
     }
 
     static Launch Shell(string script) => new() { Exe = "sh", Args = ["-c", script], Folder = Path.GetTempPath(), Line = "sh -c " + script };
@@ -84,7 +84,8 @@ public class RunsTests
         window.StartRun(Shell("""while [ ! -f "$BRITEREL_SESSION/stop" ]; do sleep 0.05; done; echo '@@{"event":"finish","ok":false,"text":"asked"}'; exit 2"""), "soft", null, true);
         window.StopRun();
         UntilEnd(window);
-        Assert.Equal(Lang.T("остановлено") + " · asked", Outcome(window));
+        Assert.Equal(Lang.T("остановлено"), Outcome(window));
+        Assert.Equal("asked", ToolTip.GetTip(window.FindControl<TextBlock>("OutcomeText")!));
 
         // A run that does not listen: a second press counts only after a few seconds, then kills.
         window.StartRun(Shell("trap '' TERM; while :; do sleep 0.05; done"), "deaf", null, true);
