@@ -86,8 +86,8 @@ public class DoorTests
     [Fact]
     public void Utf16IsToldFromItsStart()
     {
-        // an empty first line shows its zero byte only after the CR
-        Assert.Equal(["", "Имя", "x"], Read(Encoding.Unicode.GetBytes("\r\nИмя\r\nx")));
+        // a first line of Cyrillic alone shows its zero byte only after the CR
+        Assert.Equal(["Имя", "", "x"], Read(Encoding.Unicode.GetBytes("Имя\r\n\r\nx")));
         // a UTF-16 unit holding 0x0A or 0x0D is a letter, not a line end
         Assert.Equal(["Ċč", "b"], Read([0xFF, 0xFE, .. Encoding.Unicode.GetBytes("Ċč\nb\n")]));
         Assert.Equal(["one", "two"], Read([0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("one\r\ntwo\r\n")], false));
@@ -140,11 +140,15 @@ public class DoorTests
     {
         List<string> lines = [];
         TaskCompletionSource<int> done = new();
-        runner.Output += lines.Add;
-        runner.Finished += done.SetResult;
+        Action<string> add = lines.Add;
+        Action<int> finished = done.SetResult;
+        runner.Output += add;
+        runner.Finished += finished;
         runner.Start(launch);
         then?.Invoke();
         int code = await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        runner.Output -= add;
+        runner.Finished -= finished;
         return (lines, code);
     }
 
@@ -166,7 +170,8 @@ public class DoorTests
 
         // Stop asks through the session's file, and the run ends itself
         (lines, code) = await Run(runner, Shell("while [ ! -f \"$BRITEREL_SESSION/stop\" ]; do sleep 0.05; done; echo stopped"), runner.Stop);
-        Assert.Equal((["stopped"], 0), (lines, code));
+        Assert.Equal(["stopped"], lines);
+        Assert.Equal(0, code);
     }
 
     [AvaloniaFact]

@@ -81,15 +81,15 @@ public static class OutputText
         }
     }
 
-    /// Whether the start of the stream tells UTF-16 yet, and how long its mark is. Told once a
-    /// first line end has a byte before it or after it (an empty first line of UTF-16 shows its
-    /// zero byte only after the CR), or at the end.
+    /// Whether the start of the stream tells UTF-16 yet, and how long its mark is. Told once the
+    /// byte after the first line end is there (UTF-16's line end is CR 0 or LF 0, so a first line
+    /// of Cyrillic alone shows its zero byte only there), or at the end.
     static bool Known(List<byte> held, bool end, out bool utf16, out int mark)
     {
         utf16 = false;
         mark = 0;
         int cut = held.FindIndex(sign => sign is (byte)'\r' or (byte)'\n');
-        if (!end && (cut < 0 || (cut == 0 && held.Count < 2)))
+        if (!end && (cut < 0 || cut + 1 >= held.Count))
             return false;
 
         if (held.Count >= 2 && held[0] == 0xFF && held[1] == 0xFE)
