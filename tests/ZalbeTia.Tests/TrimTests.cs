@@ -6,6 +6,7 @@
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -48,7 +49,7 @@ public class TrimTests
     }
 
     /// Bare digits typed into IN are masked into hh:mm:ss,mmm, Enter sends them through Values to the
-    /// form server as the first row, a spin steps the seconds, the plus opens a second row, and in
+    /// form server as the first row, a spin steps and commits, the plus opens a second row, and in
     /// split mode the boxes hold split points instead.
     [AvaloniaFact]
     public async Task TrimRowsAreTypedMaskedSpunAndAdded()
@@ -76,9 +77,13 @@ public class TrimTests
         Assert.Equal("00:01:23,4", start.Text);
         Enter();
         Assert.Equal("00:01:23,400", view.Values.Get("trim_start"));
-        Press("trim_start_0_up");
-        Enter();
-        Assert.Equal("00:01:24,400", view.Values.Get("trim_start"));
+        // A click on a spin steps the part the caret stands in (at the end: the milliseconds, no
+        // frame length being known here) and commits when the button lets go.
+        var up = Find<Control>("trim_start_0_up");
+        var middle = up.TranslatePoint(new Point(up.Bounds.Width / 2, up.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseUp(middle, MouseButton.Left);
+        Assert.Equal("00:01:23,401", view.Values.Get("trim_start"));
 
         Press("trim_add");
         var end = Find<TextBox>("trim_end_1");

@@ -965,7 +965,7 @@ public sealed class Form
                 units++;
             };
             button.AddHandler(InputElement.PointerReleasedEvent, (_, _) => Commit(),
-                RoutingStrategies.Tunnel, handledEventsToo: true);
+                RoutingStrategies.Bubble, handledEventsToo: true);
             spin.Children.Add(button);
         }
         box.InnerRightContent = spin;
