@@ -109,10 +109,20 @@ def gpu():
     return entry("gpu", name, driver, name, state="own", brand="nvidia", driver=driver)
 
 
+def seen():
+    """The programs the answer is read from, each with its file time (0 when absent): a cache
+    taken with other files, say mpv installed since, is stale."""
+    paths = [sys.executable, base.tool("ffmpeg"), base.tool("ffprobe"), base.tool("dotnet"), base.tool("nvidia-smi"),
+             os.path.join(base.ROOT, "Tools", "mpv", "bin", "mpv.exe"), os.path.join(base.ROOT, "App", "BriterelPs.dll")]
+    return [f"{path}|{os.path.getmtime(path) if path and os.path.exists(path) else 0}" for path in paths]
+
+
 def components(fresh=False):
+    """The components, from the cache while the same programs are in place, or read afresh."""
     if not fresh:
         cached = base.read_json(CACHE, None)
-        if isinstance(cached, dict) and isinstance(cached.get("components"), list):
+        if isinstance(cached, dict) and isinstance(cached.get("components"), list) and cached.get("seen") == seen():
+            cached.pop("seen")
             return cached
     found = [entry("python", "Python", sys.version.split()[0], sys.executable),
              ff("ffmpeg", "FFmpeg"), ff("ffprobe", "FFprobe"), mpv(), briterel(), dotnet()]
@@ -120,7 +130,7 @@ def components(fresh=False):
     if card:
         found.append(card)
     answer = {"checked": datetime.datetime.now().isoformat(timespec="seconds"), "components": found}
-    base.write_json(CACHE, answer)
+    base.write_json(CACHE, dict(answer, seen=seen()))
     return answer
 
 
