@@ -62,7 +62,7 @@ public sealed class EvenWrap : Panel
     double _widest;
 
     /// <summary>Columns and their width, from the width the panel was measured or arranged at.</summary>
-    (int Columns, double Cell) Grid(double width, int count)
+    (int Columns, double Cell) Split(double width, int count)
     {
         if (double.IsInfinity(width)) return (count, _widest);
         var columns = Math.Clamp((int)(width / Math.Max(1, _widest)), 1, count);
@@ -75,7 +75,7 @@ public sealed class EvenWrap : Panel
         if (shown.Count == 0) return default;
         foreach (var child in shown) child.Measure(Size.Infinity);
         _widest = shown.Max(child => child.DesiredSize.Width);
-        var (columns, cell) = Grid(availableSize.Width, shown.Count);
+        var (columns, cell) = Split(availableSize.Width, shown.Count);
         double height = 0;
         for (var at = 0; at < shown.Count; at += columns)
         {
@@ -90,7 +90,7 @@ public sealed class EvenWrap : Panel
     {
         var shown = Children.Where(child => child.IsVisible).ToList();
         if (shown.Count == 0) return finalSize;
-        var (columns, cell) = Grid(finalSize.Width, shown.Count);
+        var (columns, cell) = Split(finalSize.Width, shown.Count);
         double y = 0;
         for (var at = 0; at < shown.Count; at += columns)
         {
