@@ -1,8 +1,8 @@
 /*
  * The trim page's own rules and its player: the timecode rules of Views/Form.cs (Seconds, Timecode),
- * the IN/OUT boxes' mask and rows through Values on the stand-in's form server, the LUT list and
- * its gamma preview, and Core/Player.cs driving the real mpv through the mpv.exe stand-in (stubs/engine/Tools/mpv) on
- * clips made with ffmpeg, headless when there is no display.
+ * the IN/OUT boxes' mask and rows through Values on the stand-in's form server, the LUT list and its
+ * gamma preview, and Core/Player.cs driving the real mpv through the mpv.exe stand-in
+ * (stubs/engine/Tools/mpv) on clips made with ffmpeg, headless when there is no display.
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
