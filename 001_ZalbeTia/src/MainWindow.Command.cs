@@ -75,21 +75,13 @@ public partial class MainWindow
             RunQueued();
             return;
         }
-        // PowerShell gets the preamble before the line; cmd.exe is switched to UTF-8 first.
+        // PowerShell gets the preamble before the line; cmd.exe is switched to UTF-8 first. The
+        // journal's head line is the shell's own prompt; a command that cannot start ends as a
+        // failed run, and the next one waiting follows.
         Launch launch = shell == "PS"
-            ? new Launch { Exe = Paths.Ps, Args = ["-NoProfile", "-Command", PsStart + line], Folder = folder, Line = line }
-            : new Launch { Exe = "cmd.exe", Args = ["/d", "/s", "/c", "chcp 65001>nul & " + line], Folder = folder, Line = line };
-        AppendLines(["===== " + shell + " " + folder + "> " + line], false);
-        try
-        {
-            _runner.Start(launch);
-        }
-        catch (Exception ex)
-        {
-            // A command that cannot start gives way to the next one waiting.
-            Tell(Lang.F("команда не запущена: {0}", ex.Message), true);
-            RunQueued();
-        }
+            ? new Launch { Exe = Paths.Ps, Args = ["-NoProfile", "-Command", PsStart + line], Folder = folder, Line = $"PS {folder}> {line}" }
+            : new Launch { Exe = "cmd.exe", Args = ["/d", "/s", "/c", "chcp 65001>nul & " + line], Folder = folder, Line = $"{folder}>{line}" };
+        StartRun(launch, line, null, true);
     }
 
     // Вверх - более ранняя команда, вниз - более поздняя, и наконец набранное до того

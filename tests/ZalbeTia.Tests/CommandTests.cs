@@ -13,7 +13,6 @@ using Xunit;
 
 namespace ZalbeTia.Tests;
 
-[Collection("route")]
 public class CommandTests
 {
     [Fact]
@@ -42,6 +41,10 @@ public class CommandTests
     public async Task PsLineAndCmdLineQueuedBehindItPrintIntoTheJournal()
     {
         Assert.NotEqual("", Paths.Ps);
+        // cmd.exe is stubs/bin's stand-in, on PATH as the start command puts it.
+        var bin = Path.GetFullPath(Path.Combine(Paths.Root, "..", "bin"));
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").Contains(bin))
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var window = new MainWindow();
         var box = window.FindControl<TextBox>("CommandBox")!;
         box.Text = "Get-ChildItem -Name; Write-Output 'пс: привет'";
@@ -56,7 +59,7 @@ public class CommandTests
             await Task.Delay(100);
         }
         var lines = Journal(window).Split('\n').ToList();
-        Assert.Contains("system_core", lines);
+        Assert.True(lines.Contains("system_core") && lines.Contains("кмд: привет"), string.Join("\n", lines));
         Assert.InRange(lines.IndexOf("пс: привет"), 0, lines.IndexOf("кмд: привет"));
     }
 }

@@ -8,8 +8,6 @@ using Xunit;
 
 namespace ZalbeTia.Tests;
 
-// PathHistory.Said is one hook for the process, and every window sets it: these tests take turns.
-[Collection("route")]
 public class RouteTests
 {
     internal static string Temp(string name)
@@ -41,7 +39,8 @@ public class RouteTests
         Assert.Empty(new PathHistory(file).List(false));
     }
 
-    [Fact]
+    // On the UI thread, so no window's constructor sets the hook between the lines.
+    [AvaloniaFact]
     public void BrokenHistoryIsSaidAndStartsEmpty()
     {
         var file = Path.Combine(Temp("h"), "path_history.json");
