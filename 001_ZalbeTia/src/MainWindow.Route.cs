@@ -62,6 +62,7 @@ public partial class MainWindow
             pinButton.Click += (_, _) => { flyout.Hide(); pin(item, !on); };
             var takeButton = new Button
             {
+                Classes = { "switch" },
                 Content = new TextBlock { Text = shown(item), TextTrimming = TextTrimming.CharacterEllipsis },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left
