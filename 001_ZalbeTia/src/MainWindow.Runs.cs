@@ -182,7 +182,8 @@ public partial class MainWindow
     internal void StopRun()
     {
         if (!_runner.Running) return;
-        if (_stopAgain)
+        // A command line reads no stop file, so STOP ends it at once, as its box's tip says.
+        if (_stopAgain || _runNode is null)
         {
             _runner.Kill();
             AppendLines(["[GUI] " + Lang.T("Операция прервана: её процесс завершён.")], false);
