@@ -1,8 +1,10 @@
 /*
  * The pages' answers on the console command's stand-in: Values against its form server (open, a
  * preset filling fields, kept answers opening the page again, reset, a refused open, a server that
- * died), and a page drawn through PageView whose controls answer through the values.
+ * died), a page drawn through PageView whose controls answer through the values, and the window's
+ * sections and pages: each opens, an answer outlives the window, К УМОЛЧАНИЯМ puts it back.
  */
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -123,5 +125,44 @@ public class FormsTests
         Assert.Equal(chunk.Max?.ToString(System.Globalization.CultureInfo.InvariantCulture), view.Values.Get(chunk));
         Assert.Equal(view.Values.Get(chunk), number.Text);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task EveryPageOpensAndItsAnswerOutlivesTheWindowUntilReset()
+    {
+        var (told, trouble) = await Door.Describe();
+        Assert.True(told is not null, trouble);
+        MainWindow Opened()
+        {
+            MainWindow window = new();
+            typeof(MainWindow).GetField("_told", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, told);
+            typeof(MainWindow).GetMethod("BuildSections", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null);
+            return window;
+        }
+        void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        T Find<T>(MainWindow window, string id) where T : Control => window.GetLogicalDescendants().OfType<T>()
+            .First(control => AutomationProperties.GetAutomationId(control) == id);
+
+        var first = Opened();
+        foreach (var section in told.Layout.Sections)
+        {
+            Click(Find<ToggleButton>(first, "section_" + section.Id));
+            foreach (var page in section.Pages)
+            {
+                Click(Find<ToggleButton>(first, "page_" + page.Id));
+                Assert.False(first.FindControl<TextBlock>("CardsNote")!.IsVisible, page.Key);
+                Assert.Single(first.FindControl<Panel>("PageHost")!.Children);
+            }
+        }
+        Click(Find<ToggleButton>(first, "section_convert"));
+        Click(Find<ToggleButton>(first, "page_remux"));
+        Click(Find<ToggleButton>(first, "field_remux_format_mp4"));
+
+        var again = Opened();
+        Click(Find<ToggleButton>(again, "section_convert"));
+        Assert.True(Find<ToggleButton>(again, "field_remux_format_mp4").IsChecked);
+        Click(again.FindControl<Button>("ActionReset")!);
+        Assert.True(Find<ToggleButton>(again, "field_remux_format_mkv").IsChecked);
+        Assert.Equal("mkv", Settings.Load().Forms["convert/remux"]["remux_format"]!.ToString());
     }
 }
