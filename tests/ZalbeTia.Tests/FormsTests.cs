@@ -143,26 +143,35 @@ public class FormsTests
         T Find<T>(MainWindow window, string id) where T : Control => window.GetLogicalDescendants().OfType<T>()
             .First(control => AutomationProperties.GetAutomationId(control) == id);
 
-        var first = Opened();
-        foreach (var section in told.Layout.Sections)
+        var kept = File.Exists(Settings.FilePath) ? File.ReadAllText(Settings.FilePath) : null;
+        try
         {
-            Click(Find<ToggleButton>(first, "section_" + section.Id));
-            foreach (var page in section.Pages)
+            var first = Opened();
+            foreach (var section in told.Layout.Sections)
             {
-                Click(Find<ToggleButton>(first, "page_" + page.Id));
-                Assert.False(first.FindControl<TextBlock>("CardsNote")!.IsVisible, page.Key);
-                Assert.Single(first.FindControl<Panel>("PageHost")!.Children);
+                Click(Find<ToggleButton>(first, "section_" + section.Id));
+                foreach (var page in section.Pages)
+                {
+                    Click(Find<ToggleButton>(first, "page_" + page.Id));
+                    Assert.False(first.FindControl<TextBlock>("CardsNote")!.IsVisible, page.Key);
+                    Assert.Single(first.FindControl<Panel>("PageHost")!.Children);
+                }
             }
-        }
-        Click(Find<ToggleButton>(first, "section_convert"));
-        Click(Find<ToggleButton>(first, "page_remux"));
-        Click(Find<ToggleButton>(first, "field_remux_format_mp4"));
+            Click(Find<ToggleButton>(first, "section_convert"));
+            Click(Find<ToggleButton>(first, "page_remux"));
+            Click(Find<ToggleButton>(first, "field_remux_format_mp4"));
 
-        var again = Opened();
-        Click(Find<ToggleButton>(again, "section_convert"));
-        Assert.True(Find<ToggleButton>(again, "field_remux_format_mp4").IsChecked);
-        Click(again.FindControl<Button>("ActionReset")!);
-        Assert.True(Find<ToggleButton>(again, "field_remux_format_mkv").IsChecked);
-        Assert.Equal("mkv", Settings.Load().Forms["convert/remux"]["remux_format"]!.ToString());
+            var again = Opened();
+            Click(Find<ToggleButton>(again, "section_convert"));
+            Assert.True(Find<ToggleButton>(again, "field_remux_format_mp4").IsChecked);
+            Click(again.FindControl<Button>("ActionReset")!);
+            Assert.True(Find<ToggleButton>(again, "field_remux_format_mkv").IsChecked);
+            Assert.Equal("mkv", Settings.Load().Forms["convert/remux"]["remux_format"]!.ToString());
+        }
+        finally
+        {
+            if (kept is null) File.Delete(Settings.FilePath);
+            else File.WriteAllText(Settings.FilePath, kept);
+        }
     }
 }
