@@ -1,6 +1,8 @@
 """Stands in for the program's console command (media_cli.cmd): `form-server`, the pages' answers.
 
-One JSON request a line on stdin, one JSON answer a line on stdout (see COMMON.md "form-server").
+One JSON request a line on stdin, one JSON answer a line on stdout: "do" is open, set, click, reset,
+ask, lut_pin, lut_add or folders; a page's answer is its state (values, blocks, choices, presets,
+pinned, gamma).
 Each open page keeps its values here; the rules: defaults, stored answers on open, a mode page
 opening with its mode value set, a preset filling several fields, blocks from the fields'
 `section`, catalogues read from the chosen source (the trim page's files) and from <root>/LUTs
