@@ -185,6 +185,7 @@ public partial class MainWindow
         // A command line reads no stop file, so STOP ends it at once, as its box's tip says.
         if (_stopAgain || _runNode is null)
         {
+            _stopAsked = true;
             _runner.Kill();
             AppendLines(["[GUI] " + Lang.T("Операция прервана: её процесс завершён.")], false);
             return;

@@ -81,14 +81,14 @@ public class RunsTests
     {
         var window = new MainWindow();
         // The soft stop: the run hears the stop file at its safe point and says how it ended.
-        window.StartRun(Shell("""while [ ! -f "$BRITEREL_SESSION/stop" ]; do sleep 0.05; done; echo '@@{"event":"finish","ok":false,"text":"asked"}'; exit 2"""), "soft", null, true);
+        window.StartRun(Shell("""while [ ! -f "$BRITEREL_SESSION/stop" ]; do sleep 0.05; done; echo '@@{"event":"finish","ok":false,"text":"asked"}'; exit 2"""), "soft", new Node(), true);
         window.StopRun();
         UntilEnd(window);
         Assert.Equal(Lang.T("остановлено"), Outcome(window));
         Assert.Equal("asked", ToolTip.GetTip(window.FindControl<TextBlock>("OutcomeText")!));
 
         // A run that does not listen: a second press counts only after a few seconds, then kills.
-        window.StartRun(Shell("trap '' TERM; while :; do sleep 0.05; done"), "deaf", null, true);
+        window.StartRun(Shell("trap '' TERM; while :; do sleep 0.05; done"), "deaf", new Node(), true);
         window.StopRun();
         window.StopRun();
         Assert.True(Get<Runner>(window, "_runner").Running);
@@ -98,6 +98,12 @@ public class RunsTests
         UntilEnd(window, 10);
         Assert.Equal(Lang.T("прервано"), Outcome(window));
         Assert.False(window.FindControl<Button>("StopButton")!.IsVisible);
+
+        // A command line (no node) reads no stop file: the first press ends it.
+        window.StartRun(Shell("while :; do sleep 0.05; done"), "command", null, true);
+        window.StopRun();
+        UntilEnd(window, 10);
+        Assert.Equal(Lang.T("прервано"), Outcome(window));
     }
 
     [AvaloniaFact]
