@@ -53,6 +53,7 @@ public class LangTests
             body.GetLogicalDescendants().OfType<ToggleButton>().First(b => b.Content as string == "12.5")
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.Equal(12.5, Settings.Load().LogSize);
+            Assert.Equal(12.5, App.SizeOf("FontLog", 0));
 
             window.FindControl<Button>("SheetClose")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.False(window.FindControl<Border>("SheetHost")!.IsVisible);
