@@ -16,9 +16,11 @@ namespace ZalbeTia.Tests;
 
 public class LangTests
 {
-    [Fact]
+    // On the UI thread, like the window tests, so the language is never switched under one of them.
+    [AvaloniaFact]
     public void ShippedTableTranslates()
     {
+        var was = Lang.Code;
         Lang.Set("en");
         try
         {
@@ -34,7 +36,7 @@ public class LangTests
             Assert.Equal("Ready.\nSTOP", Lang.T("Готово.\nСТОП"));
             Assert.Equal("Такого текста нет", Lang.T("Такого текста нет"));
         }
-        finally { Lang.Set("ru"); }
+        finally { Lang.Set(was); }
     }
 
     [AvaloniaFact]
