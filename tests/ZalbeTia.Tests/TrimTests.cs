@@ -58,6 +58,9 @@ public class TrimTests
         Assert.True(told is not null, trouble);
         var page = told.Layout.Sections.SelectMany(section => section.Pages).First(page => page.Node.Field("trim_rows") is not null);
         using FormServer server = new();
+        // An empty source: no clip, so no frame length, whatever route an earlier test left.
+        var empty = Directory.CreateTempSubdirectory().FullName;
+        server.Ask(new JsonObject { ["do"] = "folders", ["source"] = empty, ["target"] = empty });
         PageView view = null!;
         view = new(server, page, () => view.Rebuild());
         Assert.True(view.Open(null), server.Trouble);
