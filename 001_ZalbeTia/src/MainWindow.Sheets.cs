@@ -7,7 +7,6 @@
  */
 using System.Diagnostics;
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -168,17 +167,7 @@ public partial class MainWindow
         {
             try
             {
-                var start = new ProcessStartInfo(Paths.Door)
-                {
-                    WorkingDirectory = Paths.Root,
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                    RedirectStandardOutput = true,
-                    StandardOutputEncoding = new UTF8Encoding(false),
-                };
-                start.ArgumentList.Add("components");
-                if (fresh) start.ArgumentList.Add("--fresh");
-                using var process = Process.Start(start)!;
+                using var process = Process.Start(Door.Command(fresh ? ["components", "--fresh"] : ["components"]))!;
                 var output = process.StandardOutput.ReadToEndAsync();
                 if (!output.Wait(ComponentsWait))
                 {

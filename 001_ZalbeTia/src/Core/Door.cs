@@ -26,18 +26,9 @@ public static class Door
     {
         try
         {
-            ProcessStartInfo start = new(Paths.Door)
-            {
-                WorkingDirectory = Paths.Root,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = new UTF8Encoding(false),
-                StandardErrorEncoding = new UTF8Encoding(false),
-            };
-            start.ArgumentList.Add("describe");
+            ProcessStartInfo start = Command("describe");
+            start.RedirectStandardInput = start.RedirectStandardError = true;
+            start.StandardErrorEncoding = new UTF8Encoding(false);
             using Process process = Process.Start(start) ?? throw new InvalidOperationException(Paths.Door);
             process.StandardInput.Close();
             Task<string> answer = process.StandardOutput.ReadToEndAsync(), said = process.StandardError.ReadToEndAsync();
@@ -62,6 +53,24 @@ public static class Door
         {
             return (null, failure.Message);
         }
+    }
+
+    /// The console command with its words, started in the root with no window of its own and its
+    /// output read as UTF-8. Describe, the form server and the components check all start it so;
+    /// a caller that talks to it or reads its errors redirects those as well.
+    internal static ProcessStartInfo Command(params string[] words)
+    {
+        ProcessStartInfo start = new(Paths.Door)
+        {
+            WorkingDirectory = Paths.Root,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardOutput = true,
+            StandardOutputEncoding = new UTF8Encoding(false),
+        };
+        foreach (string word in words)
+            start.ArgumentList.Add(word);
+        return start;
     }
 
     /// A run of an operation: the console command, its words and the root it runs in. A bare run

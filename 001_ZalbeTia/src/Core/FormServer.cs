@@ -66,20 +66,11 @@ public sealed class FormServer : IDisposable
 
     bool Start()
     {
-        var info = new ProcessStartInfo(Paths.Door)
-        {
-            ArgumentList = { "form-server" },
-            WorkingDirectory = Paths.Root,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            // No byte-order mark ahead of the first request.
-            StandardInputEncoding = new UTF8Encoding(false),
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8,
-        };
+        var info = Door.Command("form-server");
+        info.RedirectStandardInput = info.RedirectStandardError = true;
+        // No byte-order mark ahead of the first request.
+        info.StandardInputEncoding = new UTF8Encoding(false);
+        info.StandardErrorEncoding = Encoding.UTF8;
         try
         {
             var server = Process.Start(info) ?? throw new InvalidOperationException(Paths.Door);
