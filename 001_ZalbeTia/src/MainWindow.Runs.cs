@@ -414,7 +414,7 @@ public partial class MainWindow
             Tell(Lang.F("папка не создана: {0} - {1}", path, ex.Message), true);
             return;
         }
-        try { Process.Start(new ProcessStartInfo("explorer.exe") { Arguments = "\"" + path + "\"", UseShellExecute = false }); }
+        try { Process.Start(new ProcessStartInfo("explorer.exe") { Arguments = "\"" + path + "\"", UseShellExecute = false })?.Dispose(); }
         catch (Exception ex) { Tell(Lang.F("Папка не открылась: {0}", ex.Message), true); }
     }
 

@@ -495,7 +495,7 @@ public partial class MainWindow
             // explorer.exe is started directly. A file path p becomes /select,"p" so the file is
             // highlighted; a folder path is passed in quotes and opened. A failure to start is
             // reported in the status line and the log.
-            Process.Start(new ProcessStartInfo("explorer.exe") { Arguments = file ? "/select,\"" + path + "\"" : "\"" + path + "\"", UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("explorer.exe") { Arguments = file ? "/select,\"" + path + "\"" : "\"" + path + "\"", UseShellExecute = false })?.Dispose();
         }
         catch (Exception ex)
         {

@@ -1,7 +1,7 @@
 /*
  * The looks and the parts every screen uses: the four palettes follow the theme variant, icons
  * draw, the even panels share out their width, a switch wears its tone, the one-window claim and
- * the yes/no question.
+ * the yes/no question, markers on the pixel grid.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -9,6 +9,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -131,5 +132,25 @@ public class LookTests
             Assert.Equal(yes, asked.Result);
         }
         owner.Close();
+    }
+
+    /// <summary>A marker alone in its line is sized and placed; one beside a word is left to the word's Watch alone.</summary>
+    [AvaloniaFact]
+    public void PixelGrid_places_a_lone_marker_and_leaves_a_worded_one_to_its_word()
+    {
+        Border lone = new(), worded = new();
+        var word = new TextBlock { Text = "Ок" };
+        PixelGrid.Marker(lone, 12);
+        PixelGrid.Marker(worded, 12);
+        PixelGrid.Word(word);
+        var window = new Window { Content = new StackPanel { Children = {
+            new Button { Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { lone } } },
+            new Button { Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { worded, word } } } } } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(PixelGrid.Report(), placed => placed.Markers.Any(m => m.Item == lone));
+        Assert.True(lone.Width > 0 && lone.Height == lone.Width, $"{lone.Width} x {lone.Height}");
+        Assert.Same(word, Assert.Single(PixelGrid.Report(), placed => placed.Markers.Any(m => m.Item == worded)).Word);
+        window.Close();
     }
 }

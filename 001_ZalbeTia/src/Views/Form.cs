@@ -1613,7 +1613,7 @@ public sealed class Form
         {
             var dir = Path.Combine(Paths.Root, "LUTs");
             Directory.CreateDirectory(dir);
-            try { Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { dir }, UseShellExecute = false }); }
+            try { Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { dir }, UseShellExecute = false })?.Dispose(); }
             catch (Exception failure) { Say(failure.Message, refused: true); }
         };
         Button Tool(string sign, string on, string tip)

@@ -220,6 +220,7 @@ public static class PixelGrid
         readonly Control? _word;
         readonly Mode     _mode;
         readonly Func<Band> _band;
+        readonly EventHandler _onLayout;
 
         public Watch (Control host, Control? word, Mode mode, Func<Band> band)
         {
@@ -228,12 +229,16 @@ public static class PixelGrid
             _mode = mode;
             _band = band;
 
-            host.LayoutUpdated += (_, _) => Update ();
+            _onLayout = (_, _) => Update ();
+            host.LayoutUpdated += _onLayout;
 
             lock (Live) Live.Add (new WeakReference<Watch> (this));
         }
 
         public void Kick () => Update ();
+
+        /// <summary>Leaves the host's layout passes, for a part that its template no longer holds.</summary>
+        public void Stop () => _host.LayoutUpdated -= _onLayout;
 
         void Update ()
         {
@@ -329,9 +334,9 @@ public static class PixelGrid
                 if ((hpx - xHeight) % 2 != 0) hpx += mi.Points * scale >= hpx ? 1 : -1;
                 var h = hpx / scale;
 
-                // The size is written only when it changed, so a settled marker is not resized
-                // again on each layout pass.
-                if (Math.Abs (m.Width - h) > 1e-6 || Math.Abs (m.Height - h) > 1e-6)
+                // The size is written only when it changed (an unset NaN size counts as changed),
+                // so a settled marker is not resized again on each layout pass.
+                if (!(Math.Abs (m.Width - h) <= 1e-6 && Math.Abs (m.Height - h) <= 1e-6))
                 {
                     m.Width  = h;
                     m.Height = h;
@@ -443,14 +448,18 @@ public static class PixelGrid
     public static void Field (TextBox box)
     {
         // Watches the text presenter and the watermark part separately. The band comes from the
-        // placeholder text, and an empty placeholder falls back to capitals.
+        // placeholder text, and an empty placeholder falls back to capitals. A template applied
+        // again stops the Watches of the parts it replaced.
+        var watches = new List<Watch> ();
         box.TemplateApplied += (_, e) =>
         {
+            foreach (var old in watches) old.Stop ();
+            watches.Clear ();
             foreach (var name in new[] { "PART_TextPresenter", "PART_Watermark" })
             {
                 if (e.NameScope.Find<Control> (name) is { } part)
-                    new Watch (box, part, Mode.Box,
-                        () => string.IsNullOrEmpty (box.PlaceholderText) ? Band.Capitals : BandOf (box.PlaceholderText));
+                    watches.Add (new Watch (box, part, Mode.Box,
+                        () => string.IsNullOrEmpty (box.PlaceholderText) ? Band.Capitals : BandOf (box.PlaceholderText)));
             }
         };
     }
@@ -524,7 +533,7 @@ public static class PixelGrid
 
         // A marker that shares a horizontal line with a registered word gets no Watch of its own;
         // it is left for that word to claim.
-        if (LineOf (marker) is { } line && !line.Children.OfType<Control> ().Any (c => c is TextBlock && Items.TryGetValue (c, out var wi) && !wi.IsMarker)) return;
+        if (LineOf (marker) is { } line && line.Children.OfType<Control> ().Any (c => c is TextBlock && Items.TryGetValue (c, out var wi) && !wi.IsMarker)) return;
 
         // A lone marker in a two-line button is not placed by a button Watch; it may still be
         // placed by an hrow.
