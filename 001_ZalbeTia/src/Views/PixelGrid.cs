@@ -210,7 +210,7 @@ public static class PixelGrid
 
     /// <summary>
     /// Places one word and its markers inside one host. The LayoutUpdated handler on the host holds
-    /// the Watch, so it lives as long as the host.
+    /// the Watch, so it lives as long as the host or until Stop.
     /// </summary>
     sealed class Watch
     {
