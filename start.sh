@@ -6,8 +6,8 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 app="$here/stubs/engine/App"
-dotnet publish "$here/001_ZalbeTia/ZalbeTia.csproj" -c Release -o "$app" --nologo -v quiet >&2
-dotnet publish "$here/002_ZalbeTiaPs/BriterelPs.csproj" -c Release -o "$app" --nologo -v quiet >&2
+dotnet publish "$here/ZalbeTia/ZalbeTia.csproj" -c Release -o "$app" --nologo -v quiet >&2
+dotnet publish "$here/ZalbeTia.Ps/BriterelPs.csproj" -c Release -o "$app" --nologo -v quiet >&2
 [ -f "$here/stubs/win32/build.sh" ] && sh "$here/stubs/win32/build.sh" "$app"
 PATH="$here/stubs/bin:$PATH"
 export PATH
