@@ -315,7 +315,7 @@ public sealed class Form
             RowDefinitions = new RowDefinitions("Auto,Auto"),
             Children = { left, rule, right } };
         bool? wide = null;
-        void Gap(double width)
+        void Fit(double width)
         {
             var on = width >= TwoColumnsFrom;
             if (wide == on) return;
@@ -326,8 +326,8 @@ public sealed class Form
             Grid.SetColumnSpan(left, on ? 1 : 3);
             Grid.SetColumnSpan(right, on ? 1 : 3);
         }
-        Gap(TwoColumnsFrom);
-        table.SizeChanged += (_, e) => Gap(e.NewSize.Width);
+        Fit(TwoColumnsFrom);
+        table.SizeChanged += (_, e) => Fit(e.NewSize.Width);
         return table;
     }
 
@@ -609,12 +609,12 @@ public sealed class Form
         var rows = report.GetProperty("rows").EnumerateArray()
             .Select(row =>
             {
-                var id = Lang.Code == "ru" && row.TryGetProperty("field_ru", out var ru)
+                var label = Lang.Code == "ru" && row.TryGetProperty("field_ru", out var ru)
                     ? ru.GetString() ?? "" : row.GetProperty("field").GetString() ?? "";
-                return (id, row.GetProperty("value").GetString() ?? "");
+                return (label, value: row.GetProperty("value").GetString() ?? "");
             }).ToList();
-        var width = rows.Select(row => row.id.Length).DefaultIfEmpty(0).Max() + 2;
-        var text = string.Join("\n", rows.Select(row => row.id.PadRight(width) + row.Item2));
+        var width = rows.Select(row => row.label.Length).DefaultIfEmpty(0).Max() + 2;
+        var text = string.Join("\n", rows.Select(row => row.label.PadRight(width) + row.value));
         await AskDialog.Ok(window, $"{Lang.T("Сведения о файле")}: {report.GetProperty("file").GetString()}",
             text);
     }
@@ -1389,7 +1389,7 @@ public sealed class Form
             columns = wanted;
             Lay(grid, columns);
         }
-        ((Control)plate).SizeChanged += (_, e) => Fit(e.NewSize.Width);
+        plate.SizeChanged += (_, e) => Fit(e.NewSize.Width);
         var ticks = new List<(ToggleButton, string)>();
         foreach (var (key, off, caption, option) in choices)
         {
@@ -1616,10 +1616,10 @@ public sealed class Form
             try { Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { dir }, UseShellExecute = false })?.Dispose(); }
             catch (Exception failure) { Say(failure.Message, refused: true); }
         };
-        Button Tool(string sign, string on, string tip)
+        Button Tool(string sign, string id, string tip)
         {
             var button = new Button { Classes = { "tool" }, Content = Icons.Sign(sign) };
-            AutomationProperties.SetAutomationId(button, on);
+            AutomationProperties.SetAutomationId(button, id);
             ToolTip.SetTip(button, Lang.T(tip));
             return button;
         }
@@ -1656,8 +1656,8 @@ public sealed class Form
             if (paths.Count == 0) return;
             request["files"] = new JsonArray(paths.Select(path => (JsonNode)JsonValue.Create(path)!).ToArray());
         }
-        var sent = _values.Request("lut_add", request);
-        var added = sent is { } note && note.TryGetProperty("added", out var count)
+        var reply = _values.Request("lut_add", request);
+        var added = reply is { } note && note.TryGetProperty("added", out var count)
             && count.ValueKind == JsonValueKind.Number ? count.GetInt32() : 0;
         Say(added > 0 ? Lang.F("Добавлено LUT: {0}", added)
                       : Lang.T("LUT не добавлены: среди выбранного нет файлов .cube, .3dl или .lut."),
