@@ -145,9 +145,8 @@ public static class PixelGrid
             // still gives a valid target.
             var w    = Math.Max (1, (int) Math.Ceiling (box.DesiredSize.Width  * scale));
             var h    = Math.Max (1, (int) Math.Ceiling (box.DesiredSize.Height * scale));
-            var size = new PixelSize (w, h);
 
-            using var bmp = new RenderTargetBitmap (size, dpi);
+            using var bmp = new RenderTargetBitmap (new PixelSize (w, h), dpi);
             bmp.Render (box);
 
             const int Bpp = 4;
@@ -280,43 +279,43 @@ public static class PixelGrid
             if (_mode == Mode.Row)
             {
                 if (FirstControl (_host) is { } first
-                    && TopIn (first, _host) is var trow && !double.IsNaN (trow))
+                    && TopIn (first, _host) is var firstY && !double.IsNaN (firstY))
                 {
-                    rt = (int) Math.Round (trow * scale);
+                    rt = (int) Math.Round (firstY * scale);
                     rh = (int) Math.Round (first.Bounds.Height * scale);
                 }
             }
 
-            var xTop   = rt;
-            var xHeight = rh;
+            var bandTop   = rt;
+            var bandCount = rh;
             var textTop = -1;
 
             if (_word != null)
             {
                 if (!_word.IsVisible || _word.Bounds.Height <= 0) return;
-                var plate = TopIn (_word, _host);
-                if (double.IsNaN (plate)) return;
+                var wordY = TopIn (_word, _host);
+                if (double.IsNaN (wordY)) return;
                 var font = FontOf (_word);
                 var band = Rows (font, scale, _band ());
-                var wTop  = (int) Math.Round (plate * scale);
+                var wTop  = (int) Math.Round (wordY * scale);
 
                 var centre = 0;
                 // Only Box and Row centre the text; Anchor and wrapped text keep their layout
                 // position, but their markers still follow the ink band.
                 if ((_mode == Mode.Box || _mode == Mode.Row) && OneLine (_word, font))
                 {
-                    var wantTop = wTop + band.Top - rt;
+                    var above = wTop + band.Top - rt;
                     // Shifts the text so the empty rows above and below its ink differ by at most
                     // one. Example: reference 0..39, word top 8, band 5..14 gives ink at 13..22
                     // with 13 rows above and 17 below; centre = ceil((39 − 22 − 13) / 2) = 2,
                     // giving 15 and 15.
-                    centre = (int) Math.Ceiling ((rt + rh - 1 - (wTop + band.Bottom) - wantTop) / 2.0);
+                    centre = (int) Math.Ceiling ((rt + rh - 1 - (wTop + band.Bottom) - above) / 2.0);
                 }
 
                 Shift (_word, centre, scale);
 
-                xTop   = wTop + band.Top + centre;
-                xHeight = band.Count;
+                bandTop   = wTop + band.Top + centre;
+                bandCount = band.Count;
                 textTop = wTop + centre;
             }
 
@@ -331,7 +330,7 @@ public static class PixelGrid
                 // Gives the marker the same pixel parity as the ink band, stepping toward the
                 // unrounded size. Example: 12 points at scale 1.25 is exactly 15 pixels; against a
                 // band of 10 it becomes 16, and 16 is centred as band top − 3.
-                if ((hpx - xHeight) % 2 != 0) hpx += mi.Points * scale >= hpx ? 1 : -1;
+                if ((hpx - bandCount) % 2 != 0) hpx += mi.Points * scale >= hpx ? 1 : -1;
                 var h = hpx / scale;
 
                 // The size is written only when it changed (an unset NaN size counts as changed),
@@ -343,14 +342,14 @@ public static class PixelGrid
                 }
 
                 if (double.IsNaN (TopIn (m, _host))) continue;
-                var tty = xTop + (xHeight - hpx) / 2;
+                var markerTop = bandTop + (bandCount - hpx) / 2;
                 // The shift is taken from the marker's layout top, not its rendered one, so
                 // repeated passes give the same offset.
-                Shift (m, tty - (int) Math.Round (TopIn (m, _host) * scale), scale);
-                placed.Add ((m, tty, hpx));
+                Shift (m, markerTop - (int) Math.Round (TopIn (m, _host) * scale), scale);
+                placed.Add ((m, markerTop, hpx));
             }
 
-            Last = new Placed (_host, _word, _mode.ToString (), hh, rt, rh, xTop, xHeight, textTop, placed);
+            Last = new Placed (_host, _word, _mode.ToString (), hh, rt, rh, bandTop, bandCount, textTop, placed);
         }
 
         static Control FirstControl (Control row)

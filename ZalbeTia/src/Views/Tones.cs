@@ -19,7 +19,7 @@ public static class Tones
 
     static Color Mix(Color a, double share, Color b) => Color.FromRgb((byte) (a.R * share + b.R * (1 - share)), (byte) (a.G * share + b.G * (1 - share)), (byte) (a.B * share + b.B * (1 - share)));
     static Color Over(Color veil, Color ground) =>
-        Mix(Color.FromRgb(veil.R, veil.G, veil.B), veil.A / 255.0, ground);
+        Mix(veil, veil.A / 255.0, ground);
     static Color Theme(string key, string fallback)
     {
         Application app = Application.Current;
