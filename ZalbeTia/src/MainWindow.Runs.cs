@@ -338,7 +338,7 @@ public partial class MainWindow
     static void Paint(Run run, Core.Hue hue)
     {
         var brush = hue.Own is { } own ? new SolidColorBrush(own) : App.Ink(hue.Key);
-        if (hue.Faint && hue.Own is null && brush is ISolidColorBrush solid) brush = new SolidColorBrush(solid.Color, 184 / 255d);
+        if (hue.Faint && hue.Own is null && brush is ISolidColorBrush solid) brush = new SolidColorBrush(solid.Color, Core.Ansi.FaintAlpha / 255d);
         run.Foreground = brush;
         run.FontWeight = hue.Bold ? FontWeight.Bold : FontWeight.Normal;
         run.TextDecorations = hue.Underline ? TextDecorations.Underline : null;

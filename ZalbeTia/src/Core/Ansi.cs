@@ -24,7 +24,7 @@ public sealed class Ansi
     static readonly Color Magenta = Color.Parse("#d946ef");
 
     /// A dimmed colour of its own is drawn at this alpha.
-    const byte FaintAlpha = 184;
+    internal const byte FaintAlpha = 184;
 
     string? _key;
     Color? _own;
