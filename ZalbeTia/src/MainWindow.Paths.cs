@@ -296,12 +296,12 @@ public partial class MainWindow
         // A saved source is restored only if it is pinned and still exists as a folder or file. A
         // saved target only needs a pin, since Reveal creates a missing target. For example, a
         // pinned source that has been deleted falls back to DefaultSource.
-        string start = Pinned(_settings.SourceFolder, true) && (Directory.Exists(_settings.SourceFolder) || File.Exists(_settings.SourceFolder)) ? _settings.SourceFolder : DefaultSource;
-        string out2 = Pinned(_settings.TargetFolder, false) ? _settings.TargetFolder : DefaultTarget;
+        string source = Pinned(_settings.SourceFolder, true) && (Directory.Exists(_settings.SourceFolder) || File.Exists(_settings.SourceFolder)) ? _settings.SourceFolder : DefaultSource;
+        string target = Pinned(_settings.TargetFolder, false) ? _settings.TargetFolder : DefaultTarget;
         // If _target is still empty when the source is set, TellFolders stops at its guard. The
         // core then learns of the pair only after SetTarget.
-        SetSource(start);
-        SetTarget(out2);
+        SetSource(source);
+        SetTarget(target);
     }
 
     // Смена пути обновляет поле, закрепления и опись папок
@@ -315,8 +315,7 @@ public partial class MainWindow
         if (_told is null || _source.Length == 0 || _target.Length == 0) return;
         // A null answer skips the refresh. An answer refreshes the values of the page only while
         // it is open.
-        JsonElement? answer = _forms.Ask(new JsonObject { ["do"] = "folders", ["source"] = _source, ["target"] = _target });
-        if (answer is null) return;
+        if (_forms.Ask(new JsonObject { ["do"] = "folders", ["source"] = _source, ["target"] = _target }) is null) return;
         PageView? current = _view;
         if (current is { Opened: true }) current.Values.Refresh();
     }
@@ -365,9 +364,9 @@ public partial class MainWindow
         SetTarget(DefaultTarget);
         KeepPaths();
         // The count from ClearKeepPins fills the message. Without a history it is 0.
-        int removed = _history?.ClearKeepPins() ?? 0;
+        int pinsLeft = _history?.ClearKeepPins() ?? 0;
         ShowPins();
-        Tell(Lang.F("источник и назначение - input и output программы · закреплений осталось {0}", removed));
+        Tell(Lang.F("источник и назначение - input и output программы · закреплений осталось {0}", pinsLeft));
     }
 
     // Путь, набранный вручную, берётся по Enter или уходу с поля; неподходящий отклоняется

@@ -1015,11 +1015,11 @@ public partial class MainWindow : Window
     /// and tooltip are set only when not null. Content is an object, so the same helper takes a
     /// bare icon Path or an icon-and-label panel.
     /// </summary>
-    private static Button MakeButton(NameScope scope, string name, string cssClass, Thickness margin,
+    private static Button MakeButton(NameScope scope, string name, string styleClass, Thickness margin,
         string automationId, string tip, object content)
     {
         var button = Register(scope, name, new Button { Margin = margin, Content = content });
-        button.Classes.Add(cssClass);
+        button.Classes.Add(styleClass);
         if (automationId != null)
             AutomationProperties.SetAutomationId(button, automationId);
         if (tip != null)
