@@ -24,7 +24,7 @@ public static class Lang
     // Run the GUI with BRITEREL_I18N_MISSES set to a path: every Russian text
     // without a translation is appended to that file.
     private static readonly string? Misses = Environment.GetEnvironmentVariable("BRITEREL_I18N_MISSES");
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<AvaloniaObject, Dictionary<string, (string Source, string RuText)>> Seen = new();
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<AvaloniaObject, Dictionary<string, (string Source, string Translated)>> Seen = new();
 
     private sealed record Template(System.Text.RegularExpressions.Regex Pattern, string En, string De);
 
@@ -122,7 +122,7 @@ public static class Lang
     {
         var remembered = Seen.GetOrCreateValue(owner);
         // Если свойство всё ещё держит наш перевод, источник - запомненный текст.
-        var source = remembered.TryGetValue(property, out var seen) && seen.RuText == current ? seen.Source : current;
+        var source = remembered.TryGetValue(property, out var seen) && seen.Translated == current ? seen.Source : current;
 
         // Текст без кириллицы, которого мы ещё не трогали, переводить нечего.
         if (!remembered.ContainsKey(property) && !source.Any(IsCyrillic)) return null;

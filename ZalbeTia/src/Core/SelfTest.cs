@@ -308,9 +308,9 @@ public static class SelfTest
         string[] spoiled = Read(Encoding.UTF8.GetBytes("Привет, мир").Concat(new byte[] { 0xFF }).Concat(Encoding.UTF8.GetBytes(" и ёлка")).ToArray());
         report.Check("code pages: UTF-8 with a wrong byte stays UTF-8", spoiled.SequenceEqual(["Привет, мир" + '\uFFFD' + " и ёлка"]), string.Join(" ~ ", spoiled));
 
-        foreach ((string sense, byte[] mark_) in new (string, byte[])[] { ("UTF-16 with its mark", Encoding.Unicode.GetPreamble()), ("UTF-16 without a mark", []) })
+        foreach ((string sense, byte[] preamble) in new (string, byte[])[] { ("UTF-16 with its mark", Encoding.Unicode.GetPreamble()), ("UTF-16 without a mark", []) })
         {
-            string[] wmic = Read(mark_.Concat(Encoding.Unicode.GetBytes("Node,Name\r\nBRITEREL,Привет\r\n")).ToArray());
+            string[] wmic = Read(preamble.Concat(Encoding.Unicode.GetBytes("Node,Name\r\nBRITEREL,Привет\r\n")).ToArray());
             report.Check("code pages: " + sense + " (wmic)", wmic.SequenceEqual(["Node,Name", "BRITEREL,Привет"]), string.Join(" ~ ", wmic));
         }
 
@@ -358,8 +358,7 @@ public static class SelfTest
 
         for (int index = 0; index < ColouredLines.Length; index++)
         {
-            var threads = carried.Read(ColouredLines[index], out string text);
-            string[] pieces = threads.Select(Piece).ToArray();
+            string[] pieces = carried.Read(ColouredLines[index], out string text).Select(Piece).ToArray();
 
             report.Check($"colours: line {index + 1} is read into its pieces", pieces.SequenceEqual(wanted[index]), string.Join(" ~ ", pieces));
             report.Check($"colours: line {index + 1} as text alone", text == flat[index], text);
@@ -368,14 +367,12 @@ public static class SelfTest
         // a colour left open by one run does not colour the next once Reset
         carried.Read("\u001b[31mopen", out _);
         carried.Reset();
-        var after = carried.Read("next run", out _);
-        string[] plain = after.Select(Piece).ToArray();
+        string[] plain = carried.Read("next run", out _).Select(Piece).ToArray();
         report.Check("colours: a colour left open does not outlive Reset", plain.SequenceEqual(["next run|LogPlain"]), string.Join(" ~ ", plain));
 
         // a dimmed named colour keeps its tone and says it is dimmed; a dimmed
         // colour of its own is drawn fainter
-        var faint = new Ansi().Read("\u001b[2;31mfaint\u001b[0m \u001b[2;38;5;208mfainter\u001b[0m", out _);
-        string[] shades = faint.Select(Piece).ToArray();
+        string[] shades = new Ansi().Read("\u001b[2;31mfaint\u001b[0m \u001b[2;38;5;208mfainter\u001b[0m", out _).Select(Piece).ToArray();
         report.Check("colours: a dimmed colour keeps its tone",
             shades.SequenceEqual(["faint|LogBad|faint", " |LogPlain", "fainter|#ff8700/184"]), string.Join(" ~ ", shades));
     }
